@@ -25,9 +25,9 @@ def function_at(symbols, address):
 def main(dump_file, elf_file, map_file):
     with open(dump_file) as dump:
         text = dump.read()
-    if '++ MbedOS Fault Handler ++' not in text:
+    _, header, fault = text.partition('++ MbedOS Fault Handler ++')
+    if not header:
         sys.exit('Error: no MbedOS Fault Handler section in ' + dump_file)
-    fault = text.split('++ MbedOS Fault Handler ++', 1)[1]
     registers = dict(re.findall(r'^\s*(\w+)\s*:\s*([0-9A-Fa-f]{8})\s*$', fault, re.M))
     symbols = list(functions(elf_file))
     pc, lr = int(registers['PC'], 16), int(registers['LR'], 16)
