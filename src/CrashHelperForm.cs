@@ -96,18 +96,18 @@ namespace CrashDetector
             // The search starts at the build folder's parent, not the folder itself. It climbs
             // until some ancestor has a child whose name ends in "-SHELL". It reaches null above
             // the drive root.
-            while (currentSearchDirectory != null && !currentSearchDirectory.GetDirectories().Any( dI => dI.Name.EndsWith("-SHELL") ))
+            try
             {
-                try
+                while (currentSearchDirectory != null && !currentSearchDirectory.GetDirectories().Any( dI => dI.Name.EndsWith("-SHELL") ))
                 {
                     currentSearchDirectory = System.IO.Directory.GetParent(currentSearchDirectory.FullName);
                 }
-                catch (Exception ex)
-                {
-                    folderPathTextbox.Text = "Good not find '-Shell' Folder";
-                    outputTextbox.Text = ex.Message;
-                    return;
-                }
+            }
+            catch (Exception ex)
+            {
+                folderPathTextbox.Text = "Good not find '-Shell' Folder";
+                outputTextbox.Text = ex.Message;
+                return;
             }
             if (currentSearchDirectory == null)
             {
@@ -163,15 +163,19 @@ namespace CrashDetector
                 outputTextbox.Text = "Error Starting Process: " + ex.Message;
                 return;
             }
+            System.Threading.Tasks.Task<string> errorResult;
             try
             {
-                // ReadToEnd blocks the UI thread until the script closes stdout.
+                // Stderr is read alongside stdout, so a script that fills the stderr pipe first
+                // cannot stall. ReadToEnd blocks the UI thread until the script closes stdout.
+                errorResult = pyProcess.StandardError.ReadToEndAsync();
                 string outputResult = pyProcess.StandardOutput.ReadToEnd();
                 outputTextbox.Text = outputResult;
             }
             catch (Exception ex)
             {
                 outputTextbox.Text = "Error Reading Output: " + ex.Message;
+                pyProcess.Dispose();
                 return;
             }
             // Stderr is shown only when stdout was empty.
@@ -179,11 +183,12 @@ namespace CrashDetector
             {
                 try
                 {
-                    outputTextbox.Text = pyProcess.StandardError.ReadToEnd();
+                    outputTextbox.Text = errorResult.GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
                     outputTextbox.Text = "Error Reading Error: " + ex.Message;
+                    pyProcess.Dispose();
                     return;
                 }
             }
@@ -191,6 +196,7 @@ namespace CrashDetector
             {
                 outputTextbox.Text = "Error: Process finished without giving output.";
             }
+            pyProcess.Dispose();
 
         }
 

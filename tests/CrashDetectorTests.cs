@@ -108,6 +108,16 @@ namespace CrashDetector.Tests
             Assert.Equal(string.Concat(secondDump), File.ReadAllText(errorFile));
             Assert.Contains("Crash location = main [0x00001002]", Text(form, "outputTextbox"));
             Assert.Contains("Caller location = read_sensor [0x0000100F]", Text(form, "outputTextbox"));
+            form.Close();
+
+            // A parser nearer the build folder that warns on stderr beyond a pipe's buffer first.
+            string chatty = Path.Combine(build, "../Chatty-SHELL/mbed-os/tools/debug_tools/crash_log_parser");
+            Directory.CreateDirectory(chatty);
+            File.WriteAllText(Path.Combine(chatty, "crash_log_parser.py"), "import signal, sys\nsignal.alarm(10)\nsys.stderr.write('warning\\n' * 10000)\nprint('Crash location = main')\n");
+            Send(detector, Dump);
+            form = HelperForms().Single();
+            Click(form, "generateResultsBtn");
+            Assert.Equal("Crash location = main\n", Text(form, "outputTextbox"));
         }
 
         [Fact]
