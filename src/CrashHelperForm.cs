@@ -148,7 +148,7 @@ namespace CrashDetector
             start.FileName = "py";
             // Argument order is script, dump, elf, map. Each is quoted so paths with spaces stay
             // single arguments.
-            start.Arguments = "\"" + shellFile + @"\mbed-os\tools\debug_tools\crash_log_parser\crash_log_parser.py"" """ + errorFilePath + "\" \"" + elfFile + "\" \"" + mapFile + "\"";
+            start.Arguments = "\"" + shellFile + PathToPyModule + "\" \"" + errorFilePath + "\" \"" + elfFile + "\" \"" + mapFile + "\"";
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
