@@ -169,8 +169,7 @@ namespace CrashDetector
                 // Stderr is read alongside stdout, so a script that fills the stderr pipe first
                 // cannot stall. ReadToEnd blocks the UI thread until the script closes stdout.
                 errorResult = pyProcess.StandardError.ReadToEndAsync();
-                string outputResult = pyProcess.StandardOutput.ReadToEnd();
-                outputTextbox.Text = outputResult;
+                outputTextbox.Text = pyProcess.StandardOutput.ReadToEnd();
             }
             catch (Exception ex)
             {
