@@ -11,7 +11,7 @@ namespace CrashDetector
         public void Dispatch(string data)
         {
             // The start line sets the flag before the append below, so it is captured. The end
-            // line is appended before the check at 25, so the dump holds both marker lines.
+            // line is appended before the end check below, so the dump holds both marker lines.
             if (data.Trim() == "++ MbedOS Fault Handler ++")
             {
                 crashStarted = true;
